@@ -51,19 +51,27 @@ public static class RasterExporter
             // After this scale, drawing units are millimetres, so element rectangles pass straight
             // through; at 300 dpi that is about 11.81 px per mm.
             canvas.Scale((float)(dpi / 25.4));
-            foreach (var item in doc.Pages[page])
-            {
-                // Each element is decoded afresh, even when several elements share the same data.
-                using var source = SKBitmap.Decode(Convert.FromBase64String(item.Data))
-                                   ?? throw new InvalidOperationException("No se pudo leer una imagen de la composición.");
-                var rect = SKRect.Create((float)item.X, (float)item.Y, (float)item.W, (float)item.H);
-                using var image = SKImage.FromBitmap(source);
-                canvas.DrawImage(image, rect, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
-            }
+            DrawElements(canvas, doc.Pages[page]);
             canvas.Flush();
             return new RasterPage(bmp);
         }
         catch { bmp.Dispose(); throw; }
+    }
+
+    /// <summary>
+    /// Draws the elements in list order onto a canvas whose units are millimetres.
+    /// </summary>
+    internal static void DrawElements(SKCanvas canvas, IEnumerable<ElementData> items)
+    {
+        foreach (var item in items)
+        {
+            // Each element is decoded afresh, even when several elements share the same data.
+            using var source = SKBitmap.Decode(Convert.FromBase64String(item.Data))
+                               ?? throw new InvalidOperationException("No se pudo leer una imagen de la composición.");
+            var rect = SKRect.Create((float)item.X, (float)item.Y, (float)item.W, (float)item.H);
+            using var image = SKImage.FromBitmap(source);
+            canvas.DrawImage(image, rect, new SKSamplingOptions(SKFilterMode.Linear, SKMipmapMode.Linear));
+        }
     }
 }
 

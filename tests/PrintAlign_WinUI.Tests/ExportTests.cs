@@ -1,6 +1,7 @@
 using PdfSharp.Drawing;
 using PdfSharp.Pdf.IO;
 using SkiaSharp;
+using PrintAlign_WinUI.Services;
 using Xunit;
 
 namespace PrintAlign_WinUI.Tests;
@@ -60,6 +61,26 @@ public sealed class ExportTests : IDisposable
         var huge = Poster();
         huge.PaperWidth = huge.PaperHeight = 2000;
         Assert.Throws<InvalidOperationException>(() => RasterExporter.Render(huge, 0, 600));
+    }
+
+    [Fact]
+    public void PanelsAreOnePngPerSheetWithTheElementOnEachSheetItCrosses()
+    {
+        ImageExporter.Save(Poster(pages: 2), folder, "ABCDE", ImgFormat.PNG);
+
+        var files = Directory.GetFiles(folder).Select(Path.GetFileName).Order().ToArray();
+        Assert.Equal(["ABCDE_p1_f1_c1.png", "ABCDE_p1_f1_c2.png", "ABCDE_p2_f1_c1.png", "ABCDE_p2_f1_c2.png"], files);
+        foreach (var file in files)
+        {
+            using var sheet = SKBitmap.Decode(Path.Combine(folder, file!));
+            // 50 mm × 40 mm at 300 dpi.
+            Assert.Equal((591, 472), (sheet.Width, sheet.Height));
+            // The element spans 40–60 mm across the border at 50 mm, 10–20 mm down.
+            bool left = file!.EndsWith("c1.png");
+            Assert.Equal(SKColors.Red, TestImages.At(sheet, left ? 45 : 5, 15, 300));
+            Assert.Equal(SKColors.White, TestImages.At(sheet, left ? 35 : 15, 15, 300));
+            Assert.Equal(SKColors.White, TestImages.At(sheet, left ? 45 : 5, 25, 300));
+        }
     }
 
     [Fact]
