@@ -1,6 +1,6 @@
 /*
  * Handles the page's user actions. Images arrive by drag and drop or through a multi-select
- * picker, and both routes pass file paths to AddPaths. Printing first runs every item of every
+ * picker, and both routes pass file paths to importDocuments. Printing first runs every item of every
  * page in doc through Bitmap, then sets requestedPrintOrientation and opens the print dialog for
  * the window in Hwnd. PickSave and Pick wrap single-file save and open pickers for other code.
  * Each event handler catches any exception and passes its message to Error.
@@ -29,8 +29,6 @@ using Windows.Storage.Streams;
 using SkiaSharp;
 using WinRT.Interop;
 using WinRT;
-using Windows.Win32;
-using Windows.Win32.Foundation;
 
 namespace PrintAlign_WinUI
 {
@@ -53,12 +51,12 @@ namespace PrintAlign_WinUI
                 var items = await e.DataView.GetStorageItemsAsync();
 
                 // OfType drops folders and keeps only files, and the query is lazy, so it runs
-                // only when AddPaths enumerates it.
+                // only when importDocuments enumerates it.
                 var paths = items
                  .OfType<Windows.Storage.StorageFile>()
                  .Select(f => f.Path);
 
-                await AddPaths(paths);
+                await importDocuments(paths);
             }
             catch (Exception ex)
             {
@@ -81,10 +79,10 @@ namespace PrintAlign_WinUI
                 }
 
                 var files = await picker.PickMultipleFilesAsync();
-                // Cancelling the picker gives an empty list, so AddPaths is skipped.
+                // Cancelling the picker gives an empty list, so importDocuments is skipped.
                 if (files.Count > 0)
                 {
-                    await AddPaths(files.Select(f => f.Path));
+                    await importDocuments(files.Select(f => f.Path));
                 }
             }
             catch (Exception ex)

@@ -23,7 +23,7 @@ namespace PrintAlign_WinUI;
 
 public sealed partial class MainPage : Page
 {
-    private async void ConfigureSendTo()
+    private async void ConfigureSendTo(object sender, RoutedEventArgs e)
     {
         try
         {

@@ -1,6 +1,5 @@
 /*
- * Holds the element and document models, all in millimetres, and two editing actions on the
- * selected element. ApplyOrientation turns the element's Base64 image into a stream, decodes it
+ * Holds two editing actions on the selected element, in millimetres. ApplyOrientation turns the element's Base64 image into a stream, decodes it
  * with a rotation or flip, re-encodes it as PNG and stores it back. ShowSizeDialog takes a width
  * and height in the user's unit, converts them to millimetres and may shrink them to fit the sheet
  * grid. Both do nothing without an unlocked selection, call Remember before changing the element

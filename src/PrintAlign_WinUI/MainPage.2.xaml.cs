@@ -174,11 +174,11 @@ public sealed partial class MainPage
             entry.Click += action;
             menu.Items.Add(entry);
         }
-        add("Modificar tamaño", "\uE8A3", SizeDialog, canEdit);
+        add("Modificar tamaño", "\uE8A3", (_, _) => ShowSizeDialog(), canEdit);
         add("Duplicar", "\uE8C8", Duplicate, true);
-        add("Recortar", "\uE7A8", Crop, canEdit);
+        add("Recortar", "\uE7A8", Crop_Click, canEdit);
         add("Filtros", "\uE71C", Filters, canEdit);
-        add("Color de fondo", "\uE790", BackgroundColor, canEdit);
+        add("Color de fondo", "\uE790", FillBackground, canEdit);
         menu.Items.Add(new MenuFlyoutSeparator());
         // One rotate glyph serves three entries. Mirroring it with ScaleX -1 makes it point left.
         add("Girar a la izquierda", "\uE7AD", TurnLeft, canEdit, new ScaleTransform { ScaleX = -1 });

@@ -102,19 +102,9 @@ InitializeWithWindow.Initialize(files,WindowNative.GetWindowHandle(App.MainWindo
 files.FileTypeFilter.Add(".png");files.FileTypeFilter.Add(".jpg");files.FileTypeFilter.Add(".jpeg");files.FileTypeFilter.Add(".bmp");
 // Any import failure, including an unsupported extension, is shown through Error rather than
 // thrown from the async void handler.
-var selection=await files.PickMultipleFilesAsync();if(selection?.Count>0)await AddPaths(selection.Select(file=>file.Path));}catch(Exception x){await Error(x.Message);}}
+var selection=await files.PickMultipleFilesAsync();if(selection?.Count>0)await importDocuments(selection.Select(file=>file.Path));}catch(Exception x){await Error(x.Message);}}
 async void OpenPdf(object s,RoutedEventArgs e){
-try{var file=await PickFile([".pdf"]);if(file is not null)await AddPaths([file.Path]);}catch(Exception x){await Error(x.Message);}
-}
-void OnDragOver(object s,DragEventArgs e){
-// Only dropped storage items are accepted. Other data formats get no drop operation.
-if(e.DataView.Contains(StandardDataFormats.StorageItems))e.AcceptedOperation=DataPackageOperation.Copy;
-}
-async void OnDrop(object s,DragEventArgs e){
-try{
-if(e.DataView.Contains(StandardDataFormats.StorageItems))
-await AddPaths((await e.DataView.GetStorageItemsAsync()).OfType<StorageFile>().Select(file=>file.Path));
-}catch(Exception x){await Error(x.Message);}
+try{var file=await PickFile([".pdf"]);if(file is not null)await importDocuments([file.Path]);}catch(Exception x){await Error(x.Message);}
 }
 /// <summary>
 /// Files are handled in order. The first unsupported extension throws, but files before it have
@@ -131,17 +121,6 @@ else if(extension == ".png" || extension == ".jpg" || extension == ".jpeg" || ex
 else throw new Exception("Solo se admiten PDF, PNG, JPG y BMP.");
 }
 }
-async Task AddImage(StorageFile file)
-{
-using var input=await file.OpenAsync(FileAccessMode.Read);
-var decoder=await BitmapDecoder.CreateAsync(input);
-// Keeps the file's original encoded bytes rather than decoded pixels. The decoder only supplies
-// the EXIF-oriented size and DPI.
-var bytes=new byte[input.Size];input.Seek(0);await input.ReadAsync(bytes.AsBuffer(),(uint)bytes.Length,InputStreamOptions.None);
-// Physical width in mm is pixels / DPI × 25.4. For example, 1200 px at 300 DPI gives 101.6 mm.
-// With no DPI, null makes Insert use 50 mm.
-await Insert(bytes,decoder.OrientedPixelWidth,decoder.OrientedPixelHeight,decoder.DpiX>0?decoder.OrientedPixelWidth/decoder.DpiX*25.4:null);
-}
 async Task Insert(byte[] bytes,double width,double height,double? physicalWidth=null)
 {
 if(width<=0||height<=0)throw new Exception("Imagen vacía");
@@ -156,12 +135,12 @@ if(finalHeight>maxHeight){finalHeight=maxHeight;finalWidth=finalHeight*width/hei
 selected=new(){Data=Convert.ToBase64String(bytes),W=finalWidth,H=finalHeight,X=(doc.PaperWidth*doc.Cols-finalWidth)/2,Y=(doc.PaperHeight*doc.Rows-finalHeight)/2};
 Items.Add(selected);Refresh();await Task.CompletedTask;
 }
-async Task AddPdf(StorageFile file)
+async Task AppendPdfPage(string path,uint pageNumber)
 {
-var document=await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(file);
+var document=await Windows.Data.Pdf.PdfDocument.LoadFromFileAsync(await StorageFile.GetFileFromPathAsync(path));
 if(document.PageCount<1)throw new Exception("PDF sin páginas");
-using var page=document.GetPage(0);
-// Only the first page is used. PDF page sizes are in 1/96-inch units, so a scale of 300/96 renders
+using var page=document.GetPage(pageNumber-1);
+// The page number is one-based. PDF page sizes are in 1/96-inch units, so a scale of 300/96 renders
 // at 300 DPI. A 793.7-unit-wide A4 page becomes 2481 px, and its physical width is 210 mm.
 double dpi=300,scale=dpi/96;
 uint width=(uint)Math.Ceiling(page.Size.Width*scale),height=(uint)Math.Ceiling(page.Size.Height*scale);
@@ -213,7 +192,7 @@ item.W*=factor;item.H*=factor;item.X=i%cols*width+(width-item.W)/2;item.Y=i/cols
 }
 Refresh();
 }
-async Task<(byte[] bytes,uint width,uint height)> Decode(ElementData item)
+async Task<(byte[] bytes,uint width,uint height)> DecodePremultiplied(ElementData item)
 {
 var decoder=await BitmapDecoder.CreateAsync(new MemoryStream(Convert.FromBase64String(item.Data)).AsRandomAccessStream());
 // Pixels come out as BGRA, premultiplied and EXIF-oriented, four bytes per pixel with a row stride
@@ -222,7 +201,7 @@ var bitmap=await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8,BitmapAl
 var data=new byte[4*bitmap.PixelWidth*bitmap.PixelHeight];bitmap.CopyToBuffer(data.AsBuffer());
 return (data,(uint)bitmap.PixelWidth,(uint)bitmap.PixelHeight);
 }
-static async Task<string> Encode(byte[] pixels,uint w,uint h)
+static async Task<string> EncodePremultiplied(byte[] pixels,uint w,uint h)
 {
 var stream=new InMemoryRandomAccessStream();
 var encoder=await BitmapEncoder.CreateAsync(BitmapEncoder.PngEncoderId,stream);
@@ -238,7 +217,7 @@ async void Crop(object s,RoutedEventArgs e)
 if(selected==null)return;
 var clip=selected.Clip;
 if(clip.Width<=0||clip.Height<=0||selected.W<=0||selected.H<=0)return;
-var (bytes,w,h)=await Decode(selected);
+var (bytes,w,h)=await DecodePremultiplied(selected);
 // Clip is in millimetres relative to the item's top-left corner, and scale turns it into pixels.
 // Example: 1000×500 px shown at 100×50 mm, clip (10,5,30,20) → scale 10 → pixels 100..400 ×
 // 50..250.
@@ -254,7 +233,7 @@ var pixels=new byte[width*height*4];
 // buffer.
 for(int y=0;y<height;y++)Array.Copy(bytes,((top+y)*(int)w+left)*4,pixels,y*width*4,width*4);
 Remember();
-selected.Data=await Encode(pixels,(uint)width,(uint)height);
+selected.Data=await EncodePremultiplied(pixels,(uint)width,(uint)height);
 // Moves the item by the clip offset so the kept area stays where it was on the sheet, then clears
 // the clip.
 selected.X+=clip.X;selected.Y+=clip.Y;selected.W=clip.Width;selected.H=clip.Height;selected.Clip=default;
@@ -331,7 +310,7 @@ return result;
 }
 async Task DrawPreview()
 {
-var (bytes,width,height)=await Decode(selected!);
+var (bytes,width,height)=await DecodePremultiplied(selected!);
 // For the preview, images larger than 360 px on either side are decoded again, scaled to fit, so
 // the filter runs on fewer pixels.
 if(Math.Max(width,height)>360)
@@ -362,8 +341,8 @@ if(await new ContentDialog{Title="Restablecer color",Content=panel,PrimaryButton
 {
 // On Save, the full-size image is decoded again and filtered with the last slider values. Only the
 // preview ever used the scaled pixels.
-var (bytes,width,height)=await Decode(selected);
-Remember();selected.Data=await Encode(Filter(bytes,intensity,effect,saturation,brightness,contrast),width,height);Refresh();
+var (bytes,width,height)=await DecodePremultiplied(selected);
+Remember();selected.Data=await EncodePremultiplied(Filter(bytes,intensity,effect,saturation,brightness,contrast),width,height);Refresh();
 }
 else Refresh();
 }
@@ -402,7 +381,7 @@ var pixels=await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8,BitmapAlphaMo
 // A quarter turn swaps the pixel dimensions passed to Encode and the item's size in millimetres.
 bool swap=rotation is BitmapRotation.Clockwise90Degrees or BitmapRotation.Clockwise270Degrees;
 Remember();
-selected.Data=await Encode(pixels.DetachPixelData(),swap?decoder.OrientedPixelHeight:decoder.OrientedPixelWidth,swap?decoder.OrientedPixelWidth:decoder.OrientedPixelHeight);
+selected.Data=await EncodePremultiplied(pixels.DetachPixelData(),swap?decoder.OrientedPixelHeight:decoder.OrientedPixelWidth,swap?decoder.OrientedPixelWidth:decoder.OrientedPixelHeight);
 var clip=selected.Clip;
 // The clip is remapped before W and H are swapped, because the formulas use the old size. Example:
 // item 100×50, clip (10,5,30,20) turned 90° clockwise → (50−5−20, 10, 20, 30) = (25,10,20,30).

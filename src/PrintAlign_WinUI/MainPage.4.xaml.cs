@@ -11,6 +11,7 @@ using Microsoft.UI.Text;
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Documents;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using System.Reflection;
@@ -85,6 +86,11 @@ public sealed partial class MainPage : Page
         dialog.Content = new StackPanel { Spacing = 8, Children = { Line("Agregar", "Utiliza Abrir o pega imágenes con Ctrl+V."), Line("Editar", "Arrastra elementos y usa Inspector para medidas."), Line("Matrices", "Configura filas y columnas en POSTER."), Line("Exportar", "El archivo incluye páneles en individuales."), Line("Guardar", "Guarda tu proyecto e imprime posteriormente.") } };
         await dialog.ShowAsync();
     }
+    /// <summary>
+    /// One line of the guide: the title in bold, then its text.
+    /// </summary>
+    private static TextBlock Line(string title, string text) =>
+        new() { TextWrapping = TextWrapping.Wrap, Inlines = { new Run { Text = title + ": ", FontWeight = FontWeights.Bold }, new Run { Text = text } } };
     private async void About(object s, RoutedEventArgs e) {
         // Falls back to a fixed string when the assembly has no informational version attribute.
         var version = Assembly.GetExecutingAssembly().GetCustomAttribute<AssemblyInformationalVersionAttribute>()?.InformationalVersion ?? "1.1.0.0";
@@ -96,7 +102,7 @@ public sealed partial class MainPage : Page
     /// when the user cancels.
     /// </summary>
     private Task<StorageFile> SaveFile(string name, string ext, string label) {
-        var picker = new FileSavePicker { SuggestedFileName = name }; InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(App.MainApp.Window!)); picker.FileTypeChoices.Add(label, new List<string> { ext }); return picker.PickSaveFileAsync().AsTask();
+        var picker = new FileSavePicker { SuggestedFileName = name }; InitializeWithWindow.Initialize(picker, WindowNative.GetWindowHandle(App.MainWindow!)); picker.FileTypeChoices.Add(label, new List<string> { ext }); return picker.PickSaveFileAsync().AsTask();
     }
 
     private async void SaveProject(object s, RoutedEventArgs e) {
@@ -133,5 +139,5 @@ public sealed partial class MainPage : Page
     /// The export name prefix is the first five hex characters of a new GUID in upper case, for
     /// example "3FA9C"; cancelling the folder picker does nothing.
     /// </summary>
-    private async void ExportImage(object s, RoutedEventArgs e) { var folder = (await new FolderPicker { SuggestedStartLocation = PickerLocationId.PicturesLibrary }.PickFolderAsync()); if (folder is not null) { ImageExporter.Save(doc, folder.Path, Guid.NewGuid().ToString("N").Substring(0, 5).ToUpperInvariant(), ImgFormat.PNG); Status.Text = "Páneles exportados"; } }
+    private async void ExportImage(object s, RoutedEventArgs e) { var picker = new FolderPicker { SuggestedStartLocation = PickerLocationId.PicturesLibrary }; InitializeWithWindow.Initialize(picker, Hwnd); var folder = await picker.PickSingleFolderAsync(); if (folder is not null) { ImageExporter.Save(doc, folder.Path, Guid.NewGuid().ToString("N").Substring(0, 5).ToUpperInvariant(), ImgFormat.PNG); Status.Text = "Páneles exportados"; } }
 }

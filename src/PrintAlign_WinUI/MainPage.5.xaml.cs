@@ -4,11 +4,12 @@
  * creates its controls in code, shows them in a ContentDialog tied to this page's XamlRoot, and
  * acts only after the dialog closes. The two preview dialogs share one pattern: each change takes
  * a new request number, and a slow result is shown only if it is still the latest request and the
- * dialog is still open. Accepted changes go back through the item or page objects, and then the
- * layout or image-ready handlers run.
+ * dialog is still open. Accepted changes go to the element or the paper after an undo step, and
+ * the sheet is then redrawn.
  */
 using Microsoft.UI.Xaml;
 using Microsoft.UI.Xaml.Controls;
+using Microsoft.UI.Xaml.Controls.Primitives;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using System;
@@ -24,7 +25,7 @@ namespace PrintAlign_WinUI
     public sealed partial class MainPage : Page
     {
         /// <summary>Standard ISO, ANSI, ROC, PRC and JIS paper sizes, in millimetres.</summary>
-        private static readonly (string Name, double W, double H)[] PaperSizes =
+        private static readonly (string Name, double W, double H)[] StandardPaperSizes =
         {
             ("ISO A0", 840.994, 1188.974), ("ISO A1", 594.106, 840.994), ("ISO A2", 420.116, 594.106),
             ("ISO A3", 296.926, 420.116), ("ISO A4", 210.058, 296.926), ("ISO A5", 148.082, 210.058),
@@ -94,16 +95,9 @@ namespace PrintAlign_WinUI
         /// </summary>
         private async void ShowImageEffects(ElementData image)
         {
-            // Returns at once for items that have a ShapePath or no pixel data, so no dialog opens
-            // for them.
-            if (image.ShapePath != null || image.Edited.Length == 0)
-                return;
-
-            var pixels = image.Edited;
-            uint pw = (uint)image.PixelWidth, ph = (uint)image.PixelHeight;
-            // The bytes are copied unchanged into the bitmap's pixel buffer, so Edited must
-            // already hold PixelWidth × PixelHeight pixels in that buffer's layout; Invalidate
-            // makes the new pixels visible.
+            var (pixels, pw, ph) = await Decode(image);
+            // The decoded BGRA bytes are copied unchanged into the bitmap's pixel buffer, which
+            // holds pw × ph pixels in that layout; Invalidate makes the new pixels visible.
             var canvas = new WriteableBitmap((int)pw, (int)ph);
             using (var pixelStream = canvas.PixelBuffer.AsStream())
                 pixelStream.Write(pixels, 0, pixels.Length);
@@ -222,10 +216,9 @@ namespace PrintAlign_WinUI
                 // the control values read at the moment the dialog closed.
                 var edited = await System.Threading.Tasks.Task.Run(
                     () => FilterPixels(pixels, effect, f / 100, f - 100, g / 100));
-                // The filtered bytes replace the item's image at the same size, and
-                // ImageReadyEvent then runs the follow-up work for a changed image.
-                image.ApplyEdit(edited, image.PixelWidth, image.PixelHeight);
-                ImageReadyEvent();
+                // The filtered bytes replace the item's image at the same size. The local Refresh
+                // above is the preview's, so the page's is called through this.
+                Remember(); image.Data = await Encode(edited, pw, ph); this.Refresh();
             }
         }
 
@@ -329,16 +322,10 @@ namespace PrintAlign_WinUI
 
         private async void ShowPageResizeDialog()
         {
-            // Works on the first Annotation marked as a page; without one there is nothing to
-            // resize and no dialog opens.
-            var page = Items.OfType<Annotation>().FirstOrDefault(a => a.IsPage);
-            if (page == null)
-                return;
-
             var width = new NumberBox
             {
                 Header = "Ancho",
-                Value = page.MmWidth,
+                Value = doc.PaperWidth,
                 Minimum = 1,
                 SmallChange = 1,
                 LargeChange = 10,
@@ -347,23 +334,22 @@ namespace PrintAlign_WinUI
             var height = new NumberBox
             {
                 Header = "Alto",
-                Value = page.MmHeight,
+                Value = doc.PaperHeight,
                 Minimum = 1,
                 SmallChange = 1,
                 LargeChange = 10,
                 SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline
             };
-            // The checkbox starts from the stored Page.KeepProportions setting, which defaults to
-            // true.
+            // The checkbox starts from the paper's proportions setting.
             var keepProportions = new CheckBox
             {
                 Content = "Mantener las proporciones",
-                IsChecked = GetBool("Page.KeepProportions", true)
+                IsChecked = PaperRatio.IsChecked
             };
 
             // With the proportions locked, the other dimension follows the one
             // being edited.
-            double ratio = page.MmWidth / page.MmHeight;
+            double ratio = doc.PaperWidth / doc.PaperHeight;
             // Setting one box from the other's handler raises that box's ValueChanged again;
             // changing blocks that echo so each edit updates the other box only once.
             bool changing = false;
@@ -406,7 +392,7 @@ namespace PrintAlign_WinUI
                 XamlRoot = XamlRoot
             };
 
-            // Cancelling exits here, so neither the page nor the stored checkbox setting changes.
+            // Cancelling exits here, so neither the paper nor the proportions setting changes.
             if (ContentDialogResult.Primary != await dialog.ShowAsync())
                 return;
             // Rejects cleared or non-positive sizes, since the boxes' Minimum does not stop the
@@ -414,18 +400,17 @@ namespace PrintAlign_WinUI
             if (double.IsNaN(width.Value) || double.IsNaN(height.Value) || width.Value <= 0 || height.Value <= 0)
                 return;
 
-            // Only a real change updates the page, marks the document unsaved and lays the pages
-            // out again.
-            if (width.Value != page.MmWidth || height.Value != page.MmHeight)
+            // Only a real change records an undo step, resizes the paper and redraws.
+            if (width.Value != doc.PaperWidth || height.Value != doc.PaperHeight)
             {
-                page.MmWidth = width.Value;
-                page.MmHeight = height.Value;
-                PageSaved = false;
-                LayPagesOut();
+                Remember();
+                doc.PaperWidth = width.Value;
+                doc.PaperHeight = height.Value;
+                Refresh();
             }
             // The checkbox state is saved whenever the dialog is accepted, even if the size did
             // not change.
-            Values["Page.KeepProportions"] = keepProportions.IsChecked == true;
+            PaperRatio.IsChecked = keepProportions.IsChecked == true;
         }
     }
 }

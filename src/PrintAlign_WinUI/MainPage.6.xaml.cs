@@ -142,7 +142,8 @@ namespace PrintAlign_WinUI {
       using var memory = new Windows.Storage.Streams.InMemoryRandomAccessStream();
       var encoder = await Windows.Graphics.Imaging.BitmapEncoder.CreateAsync(Windows.Graphics.Imaging.BitmapEncoder.PngEncoderId, memory);
       // Uses the oriented dimensions because the pixel data has already been rotated by EXIF
-      // orientation. The PNG is written at 96 DPI.
+      // orientation. The PNG is written at 96 DPI, so the physical width comes from the file's DPI:
+      // 1200 px at 300 DPI gives 101.6 mm, and with no DPI, null makes Insert use 50 mm.
       encoder.SetPixelData(Windows.Graphics.Imaging.BitmapPixelFormat.Bgra8, Windows.Graphics.Imaging.BitmapAlphaMode.Straight, decoder.OrientedPixelWidth, decoder.OrientedPixelHeight, 96, 96, pixels.DetachPixelData());
       await encoder.FlushAsync();
       memory.Seek(0);
@@ -150,7 +151,16 @@ namespace PrintAlign_WinUI {
       await reader.LoadAsync((uint)memory.Size);
       var bytes = new byte[memory.Size];
       reader.ReadBytes(bytes);
-      await Insert(bytes, decoder.OrientedPixelWidth, decoder.OrientedPixelHeight);
+      await Insert(bytes, decoder.OrientedPixelWidth, decoder.OrientedPixelHeight, decoder.DpiX > 0 ? decoder.OrientedPixelWidth / decoder.DpiX * 25.4 : null);
+    }
+
+    // Shows encoded image bytes in a preview; the cache of the sheet's bitmaps is left alone.
+    private async Task writePreview(Microsoft.UI.Xaml.Controls.Image target, byte[] encoded) {
+      using var stream = new InMemoryRandomAccessStream();
+      await WriteBytes(stream, encoded);
+      var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
+      await bitmap.SetSourceAsync(stream);
+      target.Source = bitmap;
     }
 
     async Task importDocuments(IEnumerable<string> paths) {
@@ -165,7 +175,7 @@ namespace PrintAlign_WinUI {
             else if(path.EndsWith(".webp", StringComparison.OrdinalIgnoreCase)) {
               // Decoding runs on the thread pool, and its (bytes, width, height) result is
               // inserted back on the caller's context.
-              var decoded = await Task.Run(() => decodeWebPFlattened(path));
+              var decoded = await Task.Run(() => RasterExporter.DecodeWebP(File.ReadAllBytes(path)));
               await Insert(decoded.Item1, decoded.Item2, decoded.Item3);
             }
             else await AddImage(file);

@@ -24,7 +24,7 @@ using Canvas = Microsoft.UI.Xaml.Controls.Canvas;
 namespace PrintAlign_WinUI;
 
 public sealed partial class MainPage:Page {
-	async void AddText(object _,RoutedEventArgs __) {
+	async void AddStyledText(object _,RoutedEventArgs __) {
 		var text=new TextBox { Header="Texto",PlaceholderText="Escribe aquí" };
 		var bold=new CheckBox { Content="Negrita" };
 		var italic=new CheckBox { Content="Cursiva" };

@@ -98,7 +98,7 @@ public sealed partial class MainPage : Page
             int cw = r - l, ch = b - t;
             var cropped = new byte[cw * ch * 4];
             for (int y = 0; y < ch; y++)
-                Buffer.BlockCopy(bytes, ((t + y) * (int)w + l) * 4, cropped, y * cw * 4, cw * 4);
+                System.Buffer.BlockCopy(bytes, ((t + y) * (int)w + l) * 4, cropped, y * cw * 4, cw * 4);
             string data = await Encode(cropped, (uint)cw, (uint)ch);
             // Remember and the element changes run only after encoding has succeeded, so a failed
             // crop changes nothing.

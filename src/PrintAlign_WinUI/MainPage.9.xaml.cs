@@ -120,7 +120,7 @@ public sealed partial class MainPage : Page
                 // finishes after call 2 has begun, call 1 sees that current no longer equals
                 // generation and discards its stale result.
                 int current = ++generation;
-                byte[] result = await Task.Run(() => ApplyEffect(previewPixels, effect, firstValue, secondValue));
+                byte[] result = await Task.Run(() => FilterPixels(previewPixels, effect, firstValue / 100, firstValue - 100, secondValue / 100));
                 if (!active || current != generation) return;
                 // The buffer holds previewWidth × previewHeight × 4 BGRA bytes, which matches the
                 // size of the preview pixel array.
@@ -145,7 +145,7 @@ public sealed partial class MainPage : Page
             int selectedEffect = options.SelectedIndex;
             double firstAmount = first.Value;
             double secondAmount = second.Value;
-            byte[] processed = await Task.Run(() => ApplyEffect(pixels, selectedEffect, firstAmount, secondAmount));
+            byte[] processed = await Task.Run(() => FilterPixels(pixels, selectedEffect, firstAmount / 100, firstAmount - 100, secondAmount / 100));
             string encoded = await Encode(processed, width, height);
             // Remember runs only after encoding has succeeded. If decoding or encoding throws, the
             // element's data stays unchanged.

@@ -14,7 +14,6 @@ using Microsoft.UI.Xaml.Controls;
 using Microsoft.UI.Xaml.Media;
 using Microsoft.UI.Xaml.Media.Imaging;
 using Microsoft.UI.Xaml.Printing;
-using PrintAlign_WinUI.Helpers;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -130,14 +129,14 @@ public sealed partial class MainPage : Page
         ready=true;ApplyResponsiveLayout();ScheduleFit();
         // The first argument is skipped, and only existing files are kept; they are merged with
         // the paths queued before loading finished.
-        string[] paths=Environment.GetCommandLineArgs().Skip(1).Where(File.Exists).Concat(pendingPaths).ToArray();pendingPaths.Clear();if(paths.Length>0)await AddPaths(paths);
+        string[] paths=Environment.GetCommandLineArgs().Skip(1).Where(File.Exists).Concat(pendingPaths).ToArray();pendingPaths.Clear();if(paths.Length>0)await importDocuments(paths);
     }
     public async void ReceivePaths(IEnumerable<string> paths)
     {
         // Paths are checked for existence when they arrive, not when the queue is later drained.
         string[] valid=paths.Where(File.Exists).ToArray();
         if(!ready){pendingPaths.AddRange(valid);return;}
-        if(valid.Length>0)await AddPaths(valid);
+        if(valid.Length>0)await importDocuments(valid);
     }
     private void WorkspacePointerPressed(object sender,Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
     {
@@ -306,13 +305,6 @@ public sealed partial class MainPage : Page
     /// </summary>
     private void Undo(object s,RoutedEventArgs e){if(undo.Count==0)return;redo.Push(Snapshot());Restore(undo.Pop());}
     private void Redo(object s,RoutedEventArgs e){if(redo.Count==0)return;undo.Push(Snapshot());Restore(redo.Pop());}
-    private static async Task WriteBytes(InMemoryRandomAccessStream stream,byte[] bytes)
-    {
-        using var output=stream.GetOutputStreamAt(0);using var writer=new Windows.Storage.Streams.DataWriter(output);
-        // Detaching stops the writer's disposal from closing the stream, which the caller still
-        // reads.
-        writer.WriteBytes(bytes);await writer.StoreAsync();await writer.FlushAsync();writer.DetachStream();
-    }
     private async Task<BitmapImage?> Bitmap(string? data)
     {
         if(string.IsNullOrEmpty(data))return null;
