@@ -27,11 +27,14 @@ namespace PrintAlign_WinUI
         /// </summary>
         async Task ApplyOrientation(BitmapRotation rotation, BitmapFlip flip)
         {
-            if (selected == null || selected.Locked) return;
+            // The element is taken once, so a selection change during the awaits below does not
+            // redirect the result to another element.
+            var item = selected;
+            if (item == null || item.Locked) return;
             try
             {
                 using var stream = new InMemoryRandomAccessStream();
-                await WriteBytes(stream, Convert.FromBase64String(selected.Data));
+                await WriteBytes(stream, Convert.FromBase64String(item.Data));
                 stream.Seek(0);
 
                 // The decoder detects the format from the bytes; invalid Base64 or an unreadable
@@ -74,11 +77,11 @@ namespace PrintAlign_WinUI
                     // The element is only touched after decoding and encoding have both succeeded,
                     // so a failure there leaves its image and size as they were.
                     Remember();
-                    selected.Data = Convert.ToBase64String(encodedBytes);
+                    item.Data = Convert.ToBase64String(encodedBytes);
                     if (swap)
                     {
                         // Un giro de 90° o 270° intercambia ancho y alto del elemento
-                        (selected.W, selected.H) = (selected.H, selected.W);
+                        (item.W, item.H) = (item.H, item.W);
                     }
                     Refresh();
                 }

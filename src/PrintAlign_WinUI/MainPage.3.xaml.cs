@@ -214,14 +214,17 @@ return Convert.ToBase64String(bytes);
 }
 async void Crop(object s,RoutedEventArgs e)
 {
-if(selected==null)return;
-var clip=selected.Clip;
-if(clip.Width<=0||clip.Height<=0||selected.W<=0||selected.H<=0)return;
-var (bytes,w,h)=await DecodePremultiplied(selected);
+// The element is taken once, so a selection change during the awaits below does not redirect
+// the result to another element.
+var item=selected;
+if(item==null)return;
+var clip=item.Clip;
+if(clip.Width<=0||clip.Height<=0||item.W<=0||item.H<=0)return;
+var (bytes,w,h)=await DecodePremultiplied(item);
 // Clip is in millimetres relative to the item's top-left corner, and scale turns it into pixels.
 // Example: 1000×500 px shown at 100×50 mm, clip (10,5,30,20) → scale 10 → pixels 100..400 ×
 // 50..250.
-double scaleX=w/selected.W,scaleY=h/selected.H;
+double scaleX=w/item.W,scaleY=h/item.H;
 // Floor and ceiling widen the clip to whole pixels, clamped to the image. A clip that collapses to
 // nothing leaves the item unchanged.
 int left=(int)Math.Max(0,Math.Floor(clip.X*scaleX)),top=(int)Math.Max(0,Math.Floor(clip.Y*scaleY));
@@ -233,10 +236,10 @@ var pixels=new byte[width*height*4];
 // buffer.
 for(int y=0;y<height;y++)Array.Copy(bytes,((top+y)*(int)w+left)*4,pixels,y*width*4,width*4);
 Remember();
-selected.Data=await EncodePremultiplied(pixels,(uint)width,(uint)height);
+item.Data=await EncodePremultiplied(pixels,(uint)width,(uint)height);
 // Moves the item by the clip offset so the kept area stays where it was on the sheet, then clears
 // the clip.
-selected.X+=clip.X;selected.Y+=clip.Y;selected.W=clip.Width;selected.H=clip.Height;selected.Clip=default;
+item.X+=clip.X;item.Y+=clip.Y;item.W=clip.Width;item.H=clip.Height;item.Clip=default;
 Refresh();
 }
 static byte[] FilterPixels(byte[] source,int effect,double saturation,double brightness,double contrast)
@@ -266,7 +269,10 @@ return result;
 }
 async void Filters(object s,RoutedEventArgs e)
 {
-if(selected==null)return;
+// The element is taken once, so a selection change during the awaits below does not redirect
+// the result to another element.
+var item=selected;
+if(item==null)return;
 // Slider state lives in these locals. Changed, DrawPreview and the Save branch all read them.
 double saturation=100,brightness=0,contrast=100,intensity=1;const int
 grayscaleEffect=0,saturationEffect=1,invertEffect=2,contrastEffect=3;int effect=saturationEffect;
@@ -310,14 +316,14 @@ return result;
 }
 async Task DrawPreview()
 {
-var (bytes,width,height)=await DecodePremultiplied(selected!);
+var (bytes,width,height)=await DecodePremultiplied(item);
 // For the preview, images larger than 360 px on either side are decoded again, scaled to fit, so
 // the filter runs on fewer pixels.
 if(Math.Max(width,height)>360)
 {
 double scale=360/(double)Math.Max(width,height);
 var box=new BitmapTransform{ScaledWidth=(uint)Math.Max(1,width*scale),ScaledHeight=(uint)Math.Max(1,height*scale)};
-var decoder=await BitmapDecoder.CreateAsync(new MemoryStream(Convert.FromBase64String(selected!.Data)).AsRandomAccessStream());
+var decoder=await BitmapDecoder.CreateAsync(new MemoryStream(Convert.FromBase64String(item.Data)).AsRandomAccessStream());
 bytes=(await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8,BitmapAlphaMode.Premultiplied,box,ExifOrientationMode.RespectExifOrientation,ColorManagementMode.DoNotColorManage)).DetachPixelData();
 width=box.ScaledWidth;height=box.ScaledHeight;
 }
@@ -341,8 +347,8 @@ if(await new ContentDialog{Title="Restablecer color",Content=panel,PrimaryButton
 {
 // On Save, the full-size image is decoded again and filtered with the last slider values. Only the
 // preview ever used the scaled pixels.
-var (bytes,width,height)=await DecodePremultiplied(selected);
-Remember();selected.Data=await EncodePremultiplied(Filter(bytes,intensity,effect,saturation,brightness,contrast),width,height);Refresh();
+var (bytes,width,height)=await DecodePremultiplied(item);
+Remember();item.Data=await EncodePremultiplied(Filter(bytes,intensity,effect,saturation,brightness,contrast),width,height);Refresh();
 }
 else Refresh();
 }
@@ -373,31 +379,34 @@ if(await dialog.ShowAsync()==ContentDialogResult.Primary&&selectedColor!=selecte
 
 async Task Transform(BitmapRotation rotation,BitmapFlip flip)
 {
-if(selected==null||selected.Locked)return;
-var input=new MemoryStream(Convert.FromBase64String(selected.Data)).AsRandomAccessStream();
+// The element is taken once, so a selection change during the awaits below does not redirect
+// the result to another element.
+var item=selected;
+if(item==null||item.Locked)return;
+var input=new MemoryStream(Convert.FromBase64String(item.Data)).AsRandomAccessStream();
 var decoder=await BitmapDecoder.CreateAsync(input);
 var transform=new BitmapTransform{Rotation=rotation,Flip=flip};
 var pixels=await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8,BitmapAlphaMode.Premultiplied,transform,ExifOrientationMode.RespectExifOrientation,ColorManagementMode.DoNotColorManage);
 // A quarter turn swaps the pixel dimensions passed to Encode and the item's size in millimetres.
 bool swap=rotation is BitmapRotation.Clockwise90Degrees or BitmapRotation.Clockwise270Degrees;
 Remember();
-selected.Data=await EncodePremultiplied(pixels.DetachPixelData(),swap?decoder.OrientedPixelHeight:decoder.OrientedPixelWidth,swap?decoder.OrientedPixelWidth:decoder.OrientedPixelHeight);
-var clip=selected.Clip;
+item.Data=await EncodePremultiplied(pixels.DetachPixelData(),swap?decoder.OrientedPixelHeight:decoder.OrientedPixelWidth,swap?decoder.OrientedPixelWidth:decoder.OrientedPixelHeight);
+var clip=item.Clip;
 // The clip is remapped before W and H are swapped, because the formulas use the old size. Example:
 // item 100×50, clip (10,5,30,20) turned 90° clockwise → (50−5−20, 10, 20, 30) = (25,10,20,30).
-if(clip.Width>0&&clip.Height>0)selected.Clip=rotation switch
+if(clip.Width>0&&clip.Height>0)item.Clip=rotation switch
 {
-BitmapRotation.Clockwise90Degrees=>new(selected.H-clip.Y-clip.Height,clip.X,clip.Height,clip.Width),
-BitmapRotation.Clockwise270Degrees=>new(clip.Y,selected.W-clip.X-clip.Width,clip.Height,clip.Width),
-BitmapRotation.Clockwise180Degrees=>new(selected.W-clip.X-clip.Width,selected.H-clip.Y-clip.Height,clip.Width,clip.Height),
-_=>flip==BitmapFlip.Horizontal?new(selected.W-clip.X-clip.Width,clip.Y,clip.Width,clip.Height):new(clip.X,selected.H-clip.Y-clip.Height,clip.Width,clip.Height)
+BitmapRotation.Clockwise90Degrees=>new(item.H-clip.Y-clip.Height,clip.X,clip.Height,clip.Width),
+BitmapRotation.Clockwise270Degrees=>new(clip.Y,item.W-clip.X-clip.Width,clip.Height,clip.Width),
+BitmapRotation.Clockwise180Degrees=>new(item.W-clip.X-clip.Width,item.H-clip.Y-clip.Height,clip.Width,clip.Height),
+_=>flip==BitmapFlip.Horizontal?new(item.W-clip.X-clip.Width,clip.Y,clip.Width,clip.Height):new(clip.X,item.H-clip.Y-clip.Height,clip.Width,clip.Height)
 };
 // Swaps width and height around the item's centre so a turned item stays in place.
 if(swap)
 {
-double centerX=selected.X+selected.W/2,centerY=selected.Y+selected.H/2;
-(selected.W,selected.H)=(selected.H,selected.W);
-selected.X=centerX-selected.W/2;selected.Y=centerY-selected.H/2;
+double centerX=item.X+item.W/2,centerY=item.Y+item.H/2;
+(item.W,item.H)=(item.H,item.W);
+item.X=centerX-item.W/2;item.Y=centerY-item.H/2;
 }
 Refresh();
 }

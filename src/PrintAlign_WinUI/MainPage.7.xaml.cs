@@ -90,14 +90,16 @@ Foreground=new SolidColorBrush(color.Color),FontWeight=bold.IsChecked==true ? Fo
 		} catch(Exception error) { await Error(error.Message);Refresh(); }
 	}
 	async void FillBackground(object _,RoutedEventArgs __) {
-		// Does nothing when no item is selected or the selected item is locked.
-		if(selected==null||selected.Locked)return;
+		// Does nothing when no item is selected or the selected item is locked. The item is taken
+		// once, so a selection change during the awaits below does not redirect the result.
+		var item=selected;
+		if(item==null||item.Locked)return;
 		var combo=new ComboBox { Header="Rellenar zonas transparentes",HorizontalAlignment=HorizontalAlignment.Stretch };
 		foreach(var value in new[] { "Blanco","Negro","Gris" })combo.Items.Add(value);
 		combo.SelectedIndex=0;var dialog=new ContentDialog { Title="Color de fondo",Content=combo,PrimaryButtonText="Aplicar",CloseButtonText="Cancelar",XamlRoot=XamlRoot };
 		if(await dialog.ShowAsync()!=ContentDialogResult.Primary)return;
 		try {
-			var (pixels,width,height)=await Decode(selected);
+			var (pixels,width,height)=await Decode(item);
 			// Index 0 fills with 255, index 1 with 0, and any other index with 211 on each colour
 			// channel.
 			int background=combo.SelectedIndex==0 ? 255 : combo.SelectedIndex==1 ? 0 : 211;
@@ -105,8 +107,8 @@ Foreground=new SolidColorBrush(color.Color),FontWeight=bold.IsChecked==true ? Fo
 			// with channel 100, alpha 128 and background 255: (12800+32385+127)/255 = 177.
 			for(int i=0;i<pixels.Length;i+=4) {int a=pixels [i+3];for(int c=0;c<3;c++)pixels[i+c]=(byte)((pixels[i+c]*a+background*(255-a)+127)/255);pixels[i+3]=255;}
 			var data=await Encode(pixels,width,height);
-			// Remember is called while selected still holds its previous data.
-			Remember();selected.Data=data;Refresh();
+			// Remember is called while the item still holds its previous data.
+			Remember();item.Data=data;Refresh();
 		} catch(Exception error) { await Error(error.Message); }
 	}
 

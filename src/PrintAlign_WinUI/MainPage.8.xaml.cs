@@ -72,11 +72,13 @@ public sealed partial class MainPage : Page
 
     async void Crop_Click(object sender, RoutedEventArgs e)
     {
-        // Does nothing when no element is selected or the selection is locked.
-        if (selected == null || selected.Locked) return;
+        // Does nothing when no element is selected or the selection is locked. The element is
+        // taken once, so a selection change during the awaits below does not redirect the result.
+        var item = selected;
+        if (item == null || item.Locked) return;
         try
         {
-            var (bytes, w, h) = await Decode(selected);
+            var (bytes, w, h) = await Decode(item);
             // Left and top can be at most the last pixel, while right and bottom are exclusive
             // edges that may equal the full width or height. The defaults select the whole image.
             var ln = new NumberBox { Header = "Izquierda (px)", Minimum = 0, Maximum = w - 1, Value = 0 };
@@ -103,10 +105,10 @@ public sealed partial class MainPage : Page
             // Remember and the element changes run only after encoding has succeeded, so a failed
             // crop changes nothing.
             Remember();
-            selected.Data = data;
+            item.Data = data;
             // Scales the displayed size by the kept fraction: keeping 50 of 100 pixels halves W.
-            selected.W *= (double)cw / w;
-            selected.H *= (double)ch / h;
+            item.W *= (double)cw / w;
+            item.H *= (double)ch / h;
             Refresh();
         }
         catch (Exception x)
