@@ -131,10 +131,11 @@ public sealed partial class MainPage
         frame.CapturePointer(e.Pointer); SelectionLabel.Text = "Arrastra el elemento o introduce sus medidas";
         // The boxes are filled directly instead of through Refresh. Refresh clears Sheet and would
         // remove the frame that holds the pointer capture. Setting updating keeps ItemChanged from
-        // seeing these values as edits.
-        updating = true; ItemX.Value = item.X / UnitFactor; ItemY.Value = item.Y / UnitFactor; ItemW.Value = item.W / UnitFactor; ItemH.Value = item.H / UnitFactor;
+        // seeing these values as edits; its earlier value is put back, so a Refresh still awaiting a
+        // bitmap keeps its flag.
+        var wasUpdating = updating; updating = true; ItemX.Value = item.X / UnitFactor; ItemY.Value = item.Y / UnitFactor; ItemW.Value = item.W / UnitFactor; ItemH.Value = item.H / UnitFactor;
         foreach (var box in new[] { ItemX, ItemY, ItemW, ItemH }) box.IsEnabled = true;
-        updating = false;
+        updating = wasUpdating;
         e.Handled = true;
     }
     void ItemMoved(object sender, PointerRoutedEventArgs e)
@@ -146,7 +147,7 @@ public sealed partial class MainPage
         selected.X = dragX + (p.X - dragPoint.X) / 2; selected.Y = dragY + (p.Y - dragPoint.Y) / 2;
         ClampPosition(selected);
         var f = (Border)sender; Canvas.SetLeft(f, selected.X * 2); Canvas.SetTop(f, selected.Y * 2);
-        updating = true; ItemX.Value = selected.X / UnitFactor; ItemY.Value = selected.Y / UnitFactor; updating = false;
+        var wasUpdating = updating; updating = true; ItemX.Value = selected.X / UnitFactor; ItemY.Value = selected.Y / UnitFactor; updating = wasUpdating;
         e.Handled = true;
     }
     void ItemReleased(object sender, PointerRoutedEventArgs e)
@@ -231,7 +232,7 @@ public sealed partial class MainPage
         ClampPosition(selected);
         resizingBorder.Width = width * 2; resizingBorder.Height = height * 2;
         Canvas.SetLeft(resizingBorder, selected.X * 2); Canvas.SetTop(resizingBorder, selected.Y * 2);
-        updating = true; ItemW.Value = width / UnitFactor; ItemH.Value = height / UnitFactor; ItemX.Value = selected.X / UnitFactor; ItemY.Value = selected.Y / UnitFactor; updating = false;
+        var wasUpdating = updating; updating = true; ItemW.Value = width / UnitFactor; ItemH.Value = height / UnitFactor; ItemX.Value = selected.X / UnitFactor; ItemY.Value = selected.Y / UnitFactor; updating = wasUpdating;
         UpdateBottom();
         e.Handled = true;
     }
