@@ -227,13 +227,13 @@ namespace PrintAlign_WinUI
         /// </summary>
         private async void OpenPagesDialog(string path)
         {
-            // The header shows the page count read with PdfSharp, but Maximum stays at 1 until the
-            // Windows PDF document loads below and raises it.
+            // The box starts at page 1. The header shows the page count read with PdfSharp below,
+            // and Maximum stays at 1 until the Windows PDF document loads and raises it.
             var box = new NumberBox
             {
-                Header = $"Página (1 – {PdfReader.Open(path, PdfDocumentOpenMode.Import).PageCount})",
                 Minimum = 1,
                 Maximum = 1,
+                Value = 1,
                 SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline,
                 SmallChange = 1,
                 LargeChange = 10
@@ -256,6 +256,7 @@ namespace PrintAlign_WinUI
             };
 
             PdfDocument? pdf = null;
+            IRandomAccessStream? file = null;
             bool open = true;
             int version = 0;
 
@@ -296,10 +297,12 @@ namespace PrintAlign_WinUI
 
             try
             {
+                // A damaged or protected file throws here and goes to the catch below.
+                box.Header = $"Página (1 – {PdfReader.Open(path, PdfDocumentOpenMode.Import).PageCount})";
                 // The preview uses Windows.Data.Pdf, which is separate from the PdfSharp reader
-                // that counted the pages.
+                // that counted the pages, and reads the file until the dialog closes.
                 pdf = await PdfDocument.LoadFromStreamAsync(
-                    await FileRandomAccessStream.OpenAsync(path, FileAccessMode.Read));
+                    file = await FileRandomAccessStream.OpenAsync(path, FileAccessMode.Read));
                 box.Maximum = pdf.PageCount;
                 await Render();
             }
@@ -314,9 +317,13 @@ namespace PrintAlign_WinUI
             bool added = ContentDialogResult.Primary == await dialog.ShowAsync();
             // Marks the dialog as closed so a render still in flight does not touch the controls.
             open = false;
+            file?.Dispose();
 
-            // The page number passed on is the 1-based value from the box, as the user typed it.
-            if (added)
+            // The page number passed on is the 1-based value from the box, as the user typed it. A
+            // cleared box adds nothing and says so, as the import dialog does.
+            if (added && double.IsNaN(box.Value))
+                await Error("Selecciona un número de página válido.");
+            else if (added)
                 AppendPdfPage(path, (uint)box.Value);
         }
 
