@@ -126,6 +126,8 @@ namespace PrintAlign_WinUI
             var firstLabel = new TextBlock();
             var second = new Slider { Minimum = 0, Maximum = 200, Value = 100, StepFrequency = 1, TickFrequency = 25, TickPlacement = TickPlacement.Outside };
             var secondLabel = new TextBlock();
+            // Hidden as Refresh hides them for "Ninguno", the effect the dialog opens with.
+            first.Visibility = firstLabel.Visibility = second.Visibility = secondLabel.Visibility = Visibility.Collapsed;
 
             // Every preview is filtered from this unchanged source, never from an earlier preview,
             // so the effects do not add up as the controls move.
