@@ -336,6 +336,7 @@ namespace PrintAlign_WinUI
                 Header = "Ancho",
                 Value = doc.PaperWidth,
                 Minimum = 1,
+                Maximum = 2000,
                 SmallChange = 1,
                 LargeChange = 10,
                 SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline
@@ -345,6 +346,7 @@ namespace PrintAlign_WinUI
                 Header = "Alto",
                 Value = doc.PaperHeight,
                 Minimum = 1,
+                Maximum = 2000,
                 SmallChange = 1,
                 LargeChange = 10,
                 SpinButtonPlacementMode = NumberBoxSpinButtonPlacementMode.Inline
