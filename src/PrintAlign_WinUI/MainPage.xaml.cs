@@ -44,7 +44,7 @@ public sealed partial class MainPage : Page
     /// Sizes are in millimetres. The constructor adds them to PaperFormat in this order and then
     /// "Personalizado", so a combo index below PaperSizes.Length is also an index into this array.
     /// </summary>
-    private static readonly (string Name,double W,double H)[] PaperSizes={("Folio",210,330),("Oficio",216,279),("Carta",216,279),("A5",148,210),("A4",210,297),("Media carta",140,216),("A6",105,148),("Media oficio",108,140),("Etiqueta",101,152)};
+    private static readonly (string Name,double W,double H)[] PaperSizes={("Folio",210,330),("Oficio",216,356),("Carta",216,279),("A5",148,210),("A4",210,297),("Media carta",140,216),("A6",105,148),("Media oficio",108,140),("Etiqueta",101,152)};
     /// <summary>
     /// Document values stay in millimetres; an inch value is the millimetre value divided by 25.4,
     /// so 210 mm shows as 8.2677.
