@@ -256,7 +256,7 @@ public sealed partial class MainPage : Page
             return;
         }
         // The name lookup depends on PaperFormat items sharing PaperSizes' order.
-        int index=PaperFormat.SelectedIndex;string format=index>=0 && index<PaperSizes.Length?PaperSizes[index].Name:"Folio";
+        int index=PaperFormat.SelectedIndex;string format=index>=0 && index<PaperSizes.Length?PaperSizes[index].Name:"Personalizado";
         PaperMetrics.Text=$"{format} · {Measure(doc.PaperWidth)} × {Measure(doc.PaperHeight)} {unit}";
         // Pages are shown one-based, so page index 0 of 3 reads "1 / 3".
         BottomPageLabel.Text=$"{doc.Page + 1} / {doc.Pages.Count}";
