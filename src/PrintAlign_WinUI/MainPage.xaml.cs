@@ -309,10 +309,10 @@ public sealed partial class MainPage : Page
     {
         if(string.IsNullOrEmpty(data))return null;
         if(bitmapCache.TryGetValue(data,out BitmapImage? cached))return cached;
-        // The stream is disposed once the image has read it; a failure while loading returns null
-        // and is not cached, so the same data is tried again next time.
-        var bytes=Convert.FromBase64String(data);var stream=new InMemoryRandomAccessStream();try{
-        await WriteBytes(stream,bytes);stream.Seek(0);BitmapImage image=new();await image.SetSourceAsync(stream);
+        // The stream is disposed once the image has read it; invalid base64 or a failure while
+        // loading returns null and is not cached, so the same data is tried again next time.
+        var stream=new InMemoryRandomAccessStream();try{
+        await WriteBytes(stream,Convert.FromBase64String(data));stream.Seek(0);BitmapImage image=new();await image.SetSourceAsync(stream);
         bitmapCache[data]=image;return image;}catch{return null;}finally{stream.Dispose();}
     }
 }
