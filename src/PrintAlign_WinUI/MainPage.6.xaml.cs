@@ -59,7 +59,7 @@ namespace PrintAlign_WinUI {
       async Task renderPreview() {
         // The page number is 1-based and clamped to a valid index, so a value of 5 on a 3-page PDF
         // renders index 2.
-        var page = pdf.GetPage((uint)Math.Clamp((int)number.Value - 1, 0, (int)pdf.PageCount - 1));
+        using var page = pdf.GetPage((uint)Math.Clamp((int)number.Value - 1, 0, (int)pdf.PageCount - 1));
         // The render is at most 1.5 times the page size, and its longer side is at most 4096
         // pixels. A 612×792 page gives 4096/792 ≈ 5.17, so the scale is 1.5 and the output is
         // 918×1188. A 5000-wide page gives a scale of about 0.82.
