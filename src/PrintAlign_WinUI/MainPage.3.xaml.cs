@@ -3,10 +3,10 @@
  * measured in millimetres, and prints it one sheet per page. Every editing handler follows the
  * same pattern: check the selected item (and often its lock), call Remember before changing
  * anything, change doc, Items or selected, then call Refresh. Pictures are stored on each item as
- * Base64 image bytes. Pixel work (crop, colour filters, rotate, flip) decodes them to
- * premultiplied BGRA, changes the pixels and re-encodes them as PNG. Imports from the picker, drag
- * and drop and text all end in Insert, which sizes and centres the new item. Printing slices the
- * whole grid into sheet-sized clipped views.
+ * Base64 image bytes. Pixel work (crop, rotate, flip) decodes them to premultiplied BGRA, colour
+ * filters to straight BGRA, changes the pixels and re-encodes them as PNG. Imports from the
+ * picker, drag and drop and text all end in Insert, which sizes and centres the new item. Printing
+ * slices the whole grid into sheet-sized clipped views.
  */
 using System.Runtime.InteropServices.WindowsRuntime;
 using Microsoft.UI;
@@ -196,7 +196,7 @@ async Task<(byte[] bytes,uint width,uint height)> DecodePremultiplied(ElementDat
 {
 var decoder=await BitmapDecoder.CreateAsync(new MemoryStream(Convert.FromBase64String(item.Data)).AsRandomAccessStream());
 // Pixels come out as BGRA, premultiplied and EXIF-oriented, four bytes per pixel with a row stride
-// of width×4. Crop and Filters index the array on this basis.
+// of width×4. Crop indexes the array on this basis.
 var bitmap=await decoder.GetSoftwareBitmapAsync(BitmapPixelFormat.Bgra8,BitmapAlphaMode.Premultiplied,new BitmapTransform(),ExifOrientationMode.RespectExifOrientation,ColorManagementMode.DoNotColorManage);
 var data=new byte[4*bitmap.PixelWidth*bitmap.PixelHeight];bitmap.CopyToBuffer(data.AsBuffer());
 return (data,(uint)bitmap.PixelWidth,(uint)bitmap.PixelHeight);
@@ -316,7 +316,7 @@ return result;
 }
 async Task DrawPreview()
 {
-var (bytes,width,height)=await DecodePremultiplied(item);
+var (bytes,width,height)=await Decode(item);
 // For the preview, images larger than 360 px on either side are decoded again, scaled to fit, so
 // the filter runs on fewer pixels.
 if(Math.Max(width,height)>360)
@@ -324,12 +324,12 @@ if(Math.Max(width,height)>360)
 double scale=360/(double)Math.Max(width,height);
 var box=new BitmapTransform{ScaledWidth=(uint)Math.Max(1,width*scale),ScaledHeight=(uint)Math.Max(1,height*scale)};
 var decoder=await BitmapDecoder.CreateAsync(new MemoryStream(Convert.FromBase64String(item.Data)).AsRandomAccessStream());
-bytes=(await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8,BitmapAlphaMode.Premultiplied,box,ExifOrientationMode.RespectExifOrientation,ColorManagementMode.DoNotColorManage)).DetachPixelData();
+bytes=(await decoder.GetPixelDataAsync(BitmapPixelFormat.Bgra8,BitmapAlphaMode.Straight,box,ExifOrientationMode.RespectExifOrientation,ColorManagementMode.DoNotColorManage)).DetachPixelData();
 width=box.ScaledWidth;height=box.ScaledHeight;
 }
-var bitmap=new SoftwareBitmap(BitmapPixelFormat.Bgra8,(int)width,(int)height,BitmapAlphaMode.Premultiplied);
+var bitmap=new SoftwareBitmap(BitmapPixelFormat.Bgra8,(int)width,(int)height,BitmapAlphaMode.Straight);
 bitmap.CopyFromBuffer(Filter(bytes,intensity,effect,saturation,brightness,contrast).AsBuffer());
-var source=new SoftwareBitmapSource();await source.SetBitmapAsync(bitmap);preview.Source=source;
+var source=new SoftwareBitmapSource();await source.SetBitmapAsync(SoftwareBitmap.Convert(bitmap,BitmapPixelFormat.Bgra8,BitmapAlphaMode.Premultiplied));preview.Source=source;
 }
 void Changed(object s,RangeBaseValueChangedEventArgs e)
 {
@@ -347,8 +347,8 @@ if(await new ContentDialog{Title="Restablecer color",Content=panel,PrimaryButton
 {
 // On Save, the full-size image is decoded again and filtered with the last slider values. Only the
 // preview ever used the scaled pixels.
-var (bytes,width,height)=await DecodePremultiplied(item);
-Remember();item.Data=await EncodePremultiplied(Filter(bytes,intensity,effect,saturation,brightness,contrast),width,height);Refresh();
+var (bytes,width,height)=await Decode(item);
+Remember();item.Data=await Encode(Filter(bytes,intensity,effect,saturation,brightness,contrast),width,height);Refresh();
 }
 else Refresh();
 }
