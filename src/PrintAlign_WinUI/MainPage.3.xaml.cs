@@ -545,12 +545,14 @@ async void Settings(object s,RoutedEventArgs e)
 var panel=new StackPanel{Spacing=12};
 var theme=new ComboBox{ItemsSource=new[]{"Sistema","Claro","Oscuro"},SelectedItem=preferences.Theme};
 // The chosen theme goes into preferences at once, but it is only saved and applied by the dialog's
-// buttons.
+// buttons; Cancelar puts the previous one back.
+var previousTheme=preferences.Theme;
 theme.SelectionChanged+=(_,args)=>{if(args.AddedItems.Count>0)preferences.Theme=(string)args.AddedItems[0];};
 var sendTo=new ToggleSwitch{Header="SendTo",OnContent="Crear enlace de Print Align en SendTo",OffContent="Eliminar el SendTo",IsOn=SendToInstaller.IsInstalled};
 // The SendTo switch acts immediately, separately from Save. If install or removal throws, the
-// switch is flipped back and the error is shown.
-sendTo.Toggled+=(_,__)=>{try{if(sendTo.IsOn)SendToInstaller.Install();else SendToInstaller.Uninstall();}catch(Exception x){sendTo.IsOn=!sendTo.IsOn;_=Error(x.Message);}};
+// switch is flipped back, without acting on that flip, and the error is shown.
+bool reverting=false;
+sendTo.Toggled+=(_,__)=>{if(reverting)return;try{if(sendTo.IsOn)SendToInstaller.Install();else SendToInstaller.Uninstall();}catch(Exception x){reverting=true;sendTo.IsOn=!sendTo.IsOn;reverting=false;_=Error(x.Message);}};
 panel.Children.Add(new TextBlock{Text="Preferencias personales"});panel.Children.Add(new TextBlock{Text="Tema",Margin=new(0,8,0,0)});panel.Children.Add(theme);
 panel.Children.Add(sendTo);
 var dialog=new ContentDialog{Title="Ajustes",Content=panel,PrimaryButtonText="Guardar",SecondaryButtonText="Restablecer",CloseButtonText="Cancelar",XamlRoot=XamlRoot};
@@ -559,6 +561,7 @@ switch(await dialog.ShowAsync(ContentDialogPlacement.Popup))
 // "Restablecer" returns the theme to "Sistema" and saves it.
 case ContentDialogResult.Secondary: preferences.Theme="Sistema";SavePreferences();ApplyTheme();break;
 case ContentDialogResult.Primary:SavePreferences();ApplyTheme();break;
+default:preferences.Theme=previousTheme;break;
 }
 }
 void PrintTrace(string message){}
