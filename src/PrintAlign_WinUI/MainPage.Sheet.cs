@@ -51,7 +51,7 @@ public sealed partial class MainPage
         PaperFormat.SelectedIndex = format < 0 ? PaperSizes.Length : format;
         // The sheet holds Cols by Rows pages at 2 px per unit. For example, 2 columns of 210-wide
         // paper give a width of 2 × 210 × 2 = 840.
-        Sheet.Children.Clear(); Sheet.Width = doc.PaperWidth * doc.Cols * 2; Sheet.Height = doc.PaperHeight * doc.Rows * 2;
+        Sheet.Children.Clear(); Sheet.Width = doc.PaperWidth * doc.Cols * CanvasScale; Sheet.Height = doc.PaperHeight * doc.Rows * CanvasScale;
         // ScheduleFit runs only when the sheet size really changes, not on every redraw.
         if (Sheet.Width != lastSheetWidth || Sheet.Height != lastSheetHeight) { lastSheetWidth = Sheet.Width; lastSheetHeight = Sheet.Height; ScheduleFit(); }
         // The loop runs over a copy, so a change to Items while a bitmap load is awaited cannot
@@ -61,7 +61,7 @@ public sealed partial class MainPage
             var inner = new Grid();
             inner.Children.Add(new Image { Source = await Bitmap(item.Data), Stretch = Stretch.Fill });
             // The Tag ties each frame back to its element, and every pointer handler reads it.
-            var frame = new Border { Width = item.W * 2, Height = item.H * 2, BorderThickness = new Thickness(0), Tag = item, Child = inner};
+            var frame = new Border { Width = item.W * CanvasScale, Height = item.H * CanvasScale, BorderThickness = new Thickness(0), Tag = item, Child = inner};
             if (item == selected)
             {
                 // The outline does not take hit tests, so presses fall through to the frame and
@@ -84,15 +84,15 @@ public sealed partial class MainPage
                 AutomationProperties.SetName(menuButton, "Opciones del elemento");
                 inner.Children.Add(menuButton);
             }
-            Canvas.SetLeft(frame, item.X * 2); Canvas.SetTop(frame, item.Y * 2);
+            Canvas.SetLeft(frame, item.X * CanvasScale); Canvas.SetTop(frame, item.Y * CanvasScale);
             frame.RightTapped += ItemRightTapped;
             frame.PointerPressed += ItemPressed; frame.PointerMoved += ItemMoved; frame.PointerReleased += ItemReleased;
             Sheet.Children.Add(frame);
         }
         // The dashed page dividers are added after the items, so they draw on top. They ignore hit
         // tests, so items under them can still be grabbed.
-        for (var x = 1; x < doc.Cols; x++) Sheet.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = x * doc.PaperWidth * 2, X2 = x * doc.PaperWidth * 2, Y1 = 0, Y2 = Sheet.Height, Stroke = new SolidColorBrush(Colors.LightGray), StrokeThickness = 1, StrokeDashArray = [4, 4], IsHitTestVisible = false });
-        for (var y = 1; y < doc.Rows; y++) Sheet.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = 0, X2 = Sheet.Width, Y1 = y * doc.PaperHeight * 2, Y2 = y * doc.PaperHeight * 2, Stroke = new SolidColorBrush(Colors.LightGray), StrokeThickness = 1, StrokeDashArray = [4, 4], IsHitTestVisible = false });
+        for (var x = 1; x < doc.Cols; x++) Sheet.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = x * doc.PaperWidth * CanvasScale, X2 = x * doc.PaperWidth * CanvasScale, Y1 = 0, Y2 = Sheet.Height, Stroke = new SolidColorBrush(Colors.LightGray), StrokeThickness = 1, StrokeDashArray = [4, 4], IsHitTestVisible = false });
+        for (var y = 1; y < doc.Rows; y++) Sheet.Children.Add(new Microsoft.UI.Xaml.Shapes.Line { X1 = 0, X2 = Sheet.Width, Y1 = y * doc.PaperHeight * CanvasScale, Y2 = y * doc.PaperHeight * CanvasScale, Stroke = new SolidColorBrush(Colors.LightGray), StrokeThickness = 1, StrokeDashArray = [4, 4], IsHitTestVisible = false });
         UpdateOverlayButtons();
         SelectionLabel.Text = selected == null ? "Selecciona una imagen o texto" : selected.Locked ? "Elemento bloqueado" : "Arrastra el elemento o introduce sus medidas";
         foreach (var box in new[] { ItemX, ItemY, ItemW, ItemH }) box.IsEnabled = selected != null && !selected.Locked;
@@ -144,9 +144,9 @@ public sealed partial class MainPage
         var p = e.GetCurrentPoint(Sheet).Position;
         // The pointer is measured against Sheet, because the frame itself moves. Pixels are halved
         // into units, so a 40 px move right adds 20 to X.
-        selected.X = dragX + (p.X - dragPoint.X) / 2; selected.Y = dragY + (p.Y - dragPoint.Y) / 2;
+        selected.X = dragX + (p.X - dragPoint.X) / CanvasScale; selected.Y = dragY + (p.Y - dragPoint.Y) / CanvasScale;
         ClampPosition(selected);
-        var f = (Border)sender; Canvas.SetLeft(f, selected.X * 2); Canvas.SetTop(f, selected.Y * 2);
+        var f = (Border)sender; Canvas.SetLeft(f, selected.X * CanvasScale); Canvas.SetTop(f, selected.Y * CanvasScale);
         var wasUpdating = updating; updating = true; ItemX.Value = selected.X / UnitFactor; ItemY.Value = selected.Y / UnitFactor; updating = wasUpdating;
         e.Handled = true;
     }
@@ -209,7 +209,7 @@ public sealed partial class MainPage
     {
         if (!resizing || selected == null || resizingBorder == null) return;
         var p = e.GetCurrentPoint(Sheet).Position;
-        var dx = (p.X - resizePoint.X) / 2; var dy = (p.Y - resizePoint.Y) / 2;
+        var dx = (p.X - resizePoint.X) / CanvasScale; var dy = (p.Y - resizePoint.Y) / CanvasScale;
         // Each side stays between 0.1 and 20000 units before any ratio or sheet limit is applied.
         var width = Math.Clamp(originalWidth + dx, .1, 20000);
         var height = Math.Clamp(originalHeight + dy, .1, 20000);
@@ -230,8 +230,8 @@ public sealed partial class MainPage
         // Repositioning after the resize keeps a growing element inside the sheet when LockBounds
         // is on.
         ClampPosition(selected);
-        resizingBorder.Width = width * 2; resizingBorder.Height = height * 2;
-        Canvas.SetLeft(resizingBorder, selected.X * 2); Canvas.SetTop(resizingBorder, selected.Y * 2);
+        resizingBorder.Width = width * CanvasScale; resizingBorder.Height = height * CanvasScale;
+        Canvas.SetLeft(resizingBorder, selected.X * CanvasScale); Canvas.SetTop(resizingBorder, selected.Y * CanvasScale);
         var wasUpdating = updating; updating = true; ItemW.Value = width / UnitFactor; ItemH.Value = height / UnitFactor; ItemX.Value = selected.X / UnitFactor; ItemY.Value = selected.Y / UnitFactor; updating = wasUpdating;
         UpdateBottom();
         e.Handled = true;
