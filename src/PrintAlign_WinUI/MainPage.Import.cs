@@ -176,7 +176,7 @@ namespace PrintAlign_WinUI {
               // Decoding runs on the thread pool, and its (bytes, width, height) result is
               // inserted back on the caller's context.
               var decoded = await Task.Run(() => RasterExporter.DecodeWebP(File.ReadAllBytes(path)));
-              await Insert(decoded.Item1, decoded.Item2, decoded.Item3);
+              await Insert(decoded.Pixels, decoded.Width, decoded.Height);
             }
             else await AddImage(file);
           }
