@@ -39,13 +39,13 @@ public sealed partial class MainPage : Page
         // Turns doc measurements into pixels at 96 per inch over 25.4 per inch, which treats them
         // as millimetres: a 210 wide paper becomes about 793.7 px.
         var scale = 96.0 / 25.4;
-        foreach (var rowsData in doc.Pages) {
+        foreach (var items in doc.Pages) {
             for (var row = 0; row < doc.Rows; row++) {
                 for (var col = 0; col < doc.Cols; col++) {
                     // The clip stops parts of an item that belong to neighbouring sheets from
                     // drawing outside this sheet.
                     var page = new Canvas { Width = doc.PaperWidth * scale, Height = doc.PaperHeight * scale, Background = new SolidColorBrush(Microsoft.UI.Colors.White), Clip = new RectangleGeometry { Rect = new Rect(0, 0, doc.PaperWidth * scale, doc.PaperHeight * scale) } };
-                    foreach (var item in rowsData) {
+                    foreach (var item in items) {
                         // Items with no entry in bitmapCache are skipped and leave no trace on the
                         // sheet.
                         if (bitmapCache.TryGetValue(item.Data, out var source)) {
