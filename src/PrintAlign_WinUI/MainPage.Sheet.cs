@@ -256,6 +256,11 @@ public sealed partial class MainPage
         item.X = Math.Clamp(item.X, 0, Math.Max(0, doc.PaperWidth * doc.Cols - item.W));
         item.Y = Math.Clamp(item.Y, 0, Math.Max(0, doc.PaperHeight * doc.Rows - item.H));
     }
+    /// <summary>
+    /// A width edit with KeepRatio and LimitDimensions caps both sides. For example, on a 420×297
+    /// sheet a 100×50 element asked to be 700 wide gets min(420, 297 / 0.5) = 420, so it becomes
+    /// 420×210.
+    /// </summary>
     void ItemChanged(NumberBox sender, NumberBoxValueChangedEventArgs e)
     {
         // Edits are ignored while updating, when the box is empty (NaN), or when the change is
@@ -274,11 +279,6 @@ public sealed partial class MainPage
         ClampPosition(selected);
         Refresh();
     }
-    /// <summary>
-    /// A width edit with KeepRatio and LimitDimensions caps both sides. For example, on a 420×297
-    /// sheet a 100×50 element asked to be 700 wide gets min(420, 297 / 0.5) = 420, so it becomes
-    /// 420×210.
-    /// </summary>
     void FormatChanged(object s, SelectionChangedEventArgs e)
     {
         if (updating || PaperFormat.SelectedIndex < 0 || PaperFormat.SelectedIndex >= PaperSizes.Length) return;
