@@ -97,14 +97,7 @@ public partial class App : Application
             return;
         }
 
-        try
-        {
-            MainWindow = new MainWindow();
-        }
-        catch (Exception)
-        {
-            throw;
-        }
+        MainWindow = new MainWindow();
         MainWindow.Activate();
         _ = Task.Run(ListenForFiles);
     }
@@ -114,7 +107,6 @@ public partial class App : Application
         {
             try
             {
-                string[] paths = [];
                 // A new server stream serves each single client and is disposed after one line; it
                 // allows one instance and current-user clients only.
                 using var pipe = new NamedPipeServerStream(PipeName, PipeDirection.In, 1, PipeTransmissionMode.Byte, PipeOptions.Asynchronous | PipeOptions.CurrentUserOnly);
@@ -122,7 +114,7 @@ public partial class App : Application
                 using var reader = new StreamReader(pipe);
                 string? json = await reader.ReadLineAsync();
                 // A client that closes without a line, or sends JSON null, yields an empty array.
-                paths = json != null ? JsonSerializer.Deserialize<string[]>(json) ?? [] : [];
+                string[] paths = json != null ? JsonSerializer.Deserialize<string[]>(json) ?? [] : [];
                 // ReceivePaths runs on the window's dispatcher thread; with no main window the
                 // paths are dropped.
                 MainWindow?.DispatcherQueue.TryEnqueue(() => (MainWindow as MainWindow)?.ReceivePaths(paths));
