@@ -114,31 +114,31 @@ namespace PrintAlign_WinUI
         // Con LimitDimensions el elemento se ajusta para no salirse de las hojas.
         async void ShowSizeDialog()
         {
-            var e = selected;
-            if (e == null || e.Locked) return;
-            // Boxes show millimetres divided by u and Apply multiplies back, so with u = 10 a 50
-            // mm width appears as 5.
+            var item = selected;
+            if (item == null || item.Locked) return;
+            // Boxes show millimetres divided by u and Apply multiplies back, so with u = 25.4 a 254
+            // mm width appears as 10.
             var u = UnitFactor;
             // Taken from the size before editing, so linked edits keep the original shape: for
             // 100×50 the ratio is 2, and typing a width of 80 sets the height to 40.
-            var ratio = e.W / e.H;
+            var ratio = item.W / item.H;
             var changing = false;
             NumberBox w = new NumberBox
             {
                 Header = preferences.Inches ? "Ancho (pulgadas)" : "Ancho (mm)",
                 Minimum = 0.1 / u,
                 Maximum = 20000 / u,
-                Value = e.W / u,
+                Value = item.W / u,
             };
             NumberBox h = new NumberBox
             {
                 Header = preferences.Inches ? "Alto (pulgadas)" : "Alto (mm)",
                 Minimum = 0.1 / u,
                 Maximum = 20000 / u,
-                Value = e.H / u,
+                Value = item.H / u,
             };
             CheckBox keep = new CheckBox { Content = "Mantener proporciones", IsChecked = KeepRatio.IsChecked };
-            w.ValueChanged += (NumberBox s, NumberBoxValueChangedEventArgs a) =>
+            w.ValueChanged += (s, a) =>
             {
                 // changing stops the ping-pong: setting h.Value raises h's ValueChanged, which
                 // would otherwise set w again.
@@ -149,7 +149,7 @@ namespace PrintAlign_WinUI
                     changing = false;
                 }
             };
-            h.ValueChanged += (NumberBox s, NumberBoxValueChangedEventArgs a) =>
+            h.ValueChanged += (s, a) =>
             {
                 if (!changing && keep.IsChecked.GetValueOrDefault() && !double.IsNaN(a.NewValue))
                 {
@@ -165,21 +165,21 @@ namespace PrintAlign_WinUI
             var dialog = new ContentDialog { Title = "Tamaño del elemento", Content = panel, PrimaryButtonText = "Aplicar", CloseButtonText = "Cancelar", XamlRoot = XamlRoot };
             if (await dialog.ShowAsync() != ContentDialogResult.Primary) return;
             if (double.IsNaN(w.Value) || double.IsNaN(h.Value) || w.Value <= 0 || h.Value <= 0) { await Error("Introduce unas medidas válidas."); return; }
-            var wi = w.Value * u;
-            var hi = h.Value * u;
+            var width = w.Value * u;
+            var height = h.Value * u;
             if (preferences.LimitDimensions)
             {
                 // On one A4 sheet (210×297) a 420×200 request gives factor min(1, 0.5, 1.485) =
                 // 0.5, so 210×100 with proportions kept, or 210×200 when each side is capped on
                 // its own.
-                var factor = System.Math.Min(1, System.Math.Min(doc.PaperWidth * doc.Cols / wi, doc.PaperHeight * doc.Rows / hi));
-                if (keep.IsChecked.GetValueOrDefault()) { wi *= factor; hi *= factor; }    // se escala: sigue mandando la proporción
-                else { wi = System.Math.Min(wi, doc.PaperWidth * doc.Cols); hi = System.Math.Min(hi, doc.PaperHeight * doc.Rows); }
+                var factor = Math.Min(1, Math.Min(doc.PaperWidth * doc.Cols / width, doc.PaperHeight * doc.Rows / height));
+                if (keep.IsChecked.GetValueOrDefault()) { width *= factor; height *= factor; }    // se escala: sigue mandando la proporción
+                else { width = Math.Min(width, doc.PaperWidth * doc.Cols); height = Math.Min(height, doc.PaperHeight * doc.Rows); }
             }
             Remember();
-            e.W = wi; e.H = hi;
+            item.W = width; item.H = height;
             KeepRatio.IsChecked = keep.IsChecked;              // conserva la preferencia
-            ClampPosition(e);
+            ClampPosition(item);
             Refresh();
         }
     }
