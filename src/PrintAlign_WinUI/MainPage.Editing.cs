@@ -102,9 +102,9 @@ InitializeWithWindow.Initialize(files,WindowNative.GetWindowHandle(App.MainWindo
 files.FileTypeFilter.Add(".png");files.FileTypeFilter.Add(".jpg");files.FileTypeFilter.Add(".jpeg");files.FileTypeFilter.Add(".bmp");
 // Any import failure, including an unsupported extension, is shown through Error rather than
 // thrown from the async void handler.
-var selection=await files.PickMultipleFilesAsync();if(selection?.Count>0)await importDocuments(selection.Select(file=>file.Path));}catch(Exception x){await Error(x.Message);}}
+var selection=await files.PickMultipleFilesAsync();if(selection?.Count>0)await ImportDocuments(selection.Select(file=>file.Path));}catch(Exception x){await Error(x.Message);}}
 async void OpenPdf(object s,RoutedEventArgs e){
-try{var file=await PickFile([".pdf"]);if(file is not null)await importDocuments([file.Path]);}catch(Exception x){await Error(x.Message);}
+try{var file=await PickFile([".pdf"]);if(file is not null)await ImportDocuments([file.Path]);}catch(Exception x){await Error(x.Message);}
 }
 /// <summary>
 /// Files are handled in order. The first unsupported extension throws, but files before it have

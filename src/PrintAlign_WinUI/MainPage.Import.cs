@@ -3,7 +3,7 @@
  * together with their size. For a PDF, AddPdf shows a dialog where the user picks a page while a
  * debounced preview renders, then renders that page again at full size. Other images are decoded
  * with EXIF orientation applied and re-encoded as PNG, and WebP files are decoded on a background
- * thread. importDocuments runs one batch at a time under importLock and reports each failing file
+ * thread. ImportDocuments runs one batch at a time under importLock and reports each failing file
  * through Error without stopping the rest.
  */
 using Microsoft.UI.Windowing;
@@ -71,13 +71,13 @@ namespace PrintAlign_WinUI {
         using var memory = new Windows.Storage.Streams.InMemoryRandomAccessStream();
         await page.RenderToStreamAsync(memory, options);
         // Rewinds the stream and copies all of the rendered image into a byte array for
-        // writePreview.
+        // WritePreview.
         memory.Seek(0);
         var reader = new Windows.Storage.Streams.DataReader(memory.GetInputStreamAt(0));
         await reader.LoadAsync((uint)memory.Size);
         var loaded = new byte[memory.Size];
         reader.ReadBytes(loaded);
-        await writePreview(preview, loaded);
+        await WritePreview(preview, loaded);
         caption.Text = "Vista previa sobre la página";
       }
 
@@ -155,7 +155,7 @@ namespace PrintAlign_WinUI {
     }
 
     // Shows encoded image bytes in a preview; the cache of the sheet's bitmaps is left alone.
-    private async Task writePreview(Microsoft.UI.Xaml.Controls.Image target, byte[] encoded) {
+    private async Task WritePreview(Microsoft.UI.Xaml.Controls.Image target, byte[] encoded) {
       using var stream = new InMemoryRandomAccessStream();
       await WriteBytes(stream, encoded);
       var bitmap = new Microsoft.UI.Xaml.Media.Imaging.BitmapImage();
@@ -163,7 +163,7 @@ namespace PrintAlign_WinUI {
       target.Source = bitmap;
     }
 
-    async Task importDocuments(IEnumerable<string> paths) {
+    async Task ImportDocuments(IEnumerable<string> paths) {
       // Serializes overlapping imports so their dialogs and inserts never interleave.
       await importLock.WaitAsync();
       try {

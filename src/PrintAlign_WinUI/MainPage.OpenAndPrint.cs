@@ -1,6 +1,6 @@
 /*
  * Handles the page's user actions. Images arrive by drag and drop or through a multi-select
- * picker, and both routes pass file paths to importDocuments. Printing first runs every item of every
+ * picker, and both routes pass file paths to ImportDocuments. Printing first runs every item of every
  * page in doc through Bitmap, then sets requestedPrintOrientation and opens the print dialog for
  * the window in Hwnd. PickSave and Pick wrap single-file save and open pickers for other code.
  * Each event handler catches any exception and passes its message to Error.
@@ -51,12 +51,12 @@ namespace PrintAlign_WinUI
                 var items = await e.DataView.GetStorageItemsAsync();
 
                 // OfType drops folders and keeps only files, and the query is lazy, so it runs
-                // only when importDocuments enumerates it.
+                // only when ImportDocuments enumerates it.
                 var paths = items
                  .OfType<Windows.Storage.StorageFile>()
                  .Select(f => f.Path);
 
-                await importDocuments(paths);
+                await ImportDocuments(paths);
             }
             catch (Exception ex)
             {
@@ -79,10 +79,10 @@ namespace PrintAlign_WinUI
                 }
 
                 var files = await picker.PickMultipleFilesAsync();
-                // Cancelling the picker gives an empty list, so importDocuments is skipped.
+                // Cancelling the picker gives an empty list, so ImportDocuments is skipped.
                 if (files.Count > 0)
                 {
-                    await importDocuments(files.Select(f => f.Path));
+                    await ImportDocuments(files.Select(f => f.Path));
                 }
             }
             catch (Exception ex)

@@ -129,14 +129,14 @@ public sealed partial class MainPage : Page
         ready=true;ApplyResponsiveLayout();ScheduleFit();
         // The first argument is skipped, and only existing files are kept; they are merged with
         // the paths queued before loading finished.
-        string[] paths=Environment.GetCommandLineArgs().Skip(1).Where(File.Exists).Concat(pendingPaths).ToArray();pendingPaths.Clear();if(paths.Length>0)await importDocuments(paths);
+        string[] paths=Environment.GetCommandLineArgs().Skip(1).Where(File.Exists).Concat(pendingPaths).ToArray();pendingPaths.Clear();if(paths.Length>0)await ImportDocuments(paths);
     }
     public async void ReceivePaths(IEnumerable<string> paths)
     {
         // Paths are checked for existence when they arrive, not when the queue is later drained.
         string[] valid=paths.Where(File.Exists).ToArray();
         if(!ready){pendingPaths.AddRange(valid);return;}
-        if(valid.Length>0)await importDocuments(valid);
+        if(valid.Length>0)await ImportDocuments(valid);
     }
     private void WorkspacePointerPressed(object sender,Microsoft.UI.Xaml.Input.PointerRoutedEventArgs e)
     {
