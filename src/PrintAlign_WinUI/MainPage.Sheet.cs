@@ -34,15 +34,15 @@ public sealed partial class MainPage
         try
         {
         doc.Page = Math.Clamp(doc.Page, 0, doc.Pages.Count - 1);
-        var unit = UnitFactor;
+        var factor = UnitFactor;
         var u = preferences.Inches ? "pulgadas" : "mm";
         PaperWidth.Header = $"Ancho ({u})"; PaperHeight.Header = $"Alto ({u})";
         ItemX.Header = $"Izquierda ({u})"; ItemY.Header = $"Arriba ({u})"; ItemW.Header = $"Ancho ({u})"; ItemH.Header = $"Alto ({u})";
         // The limits are fixed in document units and divided by UnitFactor, so the boxes show them
         // in the unit the user chose.
-        PaperWidth.Minimum = PaperHeight.Minimum = 1 / unit; PaperWidth.Maximum = PaperHeight.Maximum = 2000 / unit;
-        ItemW.Minimum = ItemH.Minimum = .1 / unit; ItemW.Maximum = ItemH.Maximum = 20000 / unit;
-        PaperWidth.Value = doc.PaperWidth / unit; PaperHeight.Value = doc.PaperHeight / unit;
+        PaperWidth.Minimum = PaperHeight.Minimum = 1 / factor; PaperWidth.Maximum = PaperHeight.Maximum = 2000 / factor;
+        ItemW.Minimum = ItemH.Minimum = .1 / factor; ItemW.Maximum = ItemH.Maximum = 20000 / factor;
+        PaperWidth.Value = doc.PaperWidth / factor; PaperHeight.Value = doc.PaperHeight / factor;
         Cols.Value = doc.Cols; Rows.Value = doc.Rows;
         PageLabel.Text = $"{doc.Page + 1} / {doc.Pages.Count}";
         // A preset matches within 0.15 in either orientation. With no match, the index one past
@@ -96,7 +96,7 @@ public sealed partial class MainPage
         UpdateOverlayButtons();
         SelectionLabel.Text = selected == null ? "Selecciona una imagen o texto" : selected.Locked ? "Elemento bloqueado" : "Arrastra el elemento o introduce sus medidas";
         foreach (var box in new[] { ItemX, ItemY, ItemW, ItemH }) box.IsEnabled = selected != null && !selected.Locked;
-        if (selected != null) { ItemX.Value = selected.X / unit; ItemY.Value = selected.Y / unit; ItemW.Value = selected.W / unit; ItemH.Value = selected.H / unit; }
+        if (selected != null) { ItemX.Value = selected.X / factor; ItemY.Value = selected.Y / factor; ItemW.Value = selected.W / factor; ItemH.Value = selected.H / factor; }
         else ItemX.Value = ItemY.Value = ItemW.Value = ItemH.Value = double.NaN;
         UpdateBottom();
         } catch (Exception e) { Status.Text = "No se pudo actualizar la hoja: " + e.Message; }
