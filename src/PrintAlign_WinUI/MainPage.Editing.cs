@@ -97,12 +97,12 @@ picker.FileTypeFilter.Clear();
 foreach(var extension in extensions)picker.FileTypeFilter.Add(extension);
 return await picker.PickSingleFileAsync();
 }
-async void OpenImages(object s,RoutedEventArgs e){try{var files=new FileOpenPicker();
-InitializeWithWindow.Initialize(files,WindowNative.GetWindowHandle(App.MainWindow!));
-files.FileTypeFilter.Add(".png");files.FileTypeFilter.Add(".jpg");files.FileTypeFilter.Add(".jpeg");files.FileTypeFilter.Add(".bmp");
+async void OpenImages(object s,RoutedEventArgs e){try{var picker=new FileOpenPicker();
+InitializeWithWindow.Initialize(picker,WindowNative.GetWindowHandle(App.MainWindow!));
+picker.FileTypeFilter.Add(".png");picker.FileTypeFilter.Add(".jpg");picker.FileTypeFilter.Add(".jpeg");picker.FileTypeFilter.Add(".bmp");
 // Any import failure, including an unsupported extension, is shown through Error rather than
 // thrown from the async void handler.
-var selection=await files.PickMultipleFilesAsync();if(selection?.Count>0)await ImportDocuments(selection.Select(file=>file.Path));}catch(Exception x){await Error(x.Message);}}
+var selection=await picker.PickMultipleFilesAsync();if(selection?.Count>0)await ImportDocuments(selection.Select(file=>file.Path));}catch(Exception x){await Error(x.Message);}}
 async void OpenPdf(object s,RoutedEventArgs e){
 try{var file=await PickFile([".pdf"]);if(file is not null)await ImportDocuments([file.Path]);}catch(Exception x){await Error(x.Message);}
 }
@@ -127,8 +127,8 @@ if(width<=0||height<=0)throw new Exception("Imagen vacía");
 Remember();
 // The usable area is the whole grid less 10 mm, never under 1 mm. For 2×1 sheets of 210×297 mm,
 // that is 410 × 287 mm.
-var max=Math.Max(1,doc.PaperWidth*doc.Cols-10);var maxHeight=Math.Max(1,doc.PaperHeight*doc.Rows-10);
-double finalWidth=Math.Min(physicalWidth??50,max),finalHeight=finalWidth*height/width;
+var maxWidth=Math.Max(1,doc.PaperWidth*doc.Cols-10);var maxHeight=Math.Max(1,doc.PaperHeight*doc.Rows-10);
+double finalWidth=Math.Min(physicalWidth??50,maxWidth),finalHeight=finalWidth*height/width;
 if(finalHeight>maxHeight){finalHeight=maxHeight;finalWidth=finalHeight*width/height;}
 // Centres the item on the whole grid. In the 2×1 example it lands at X=(420−50)/2=185 and
 // Y=129.75. The new item becomes the selection.
