@@ -10,7 +10,7 @@ using System.Runtime.CompilerServices;
 namespace Microsoft.Windows.Foundation.UndockedRegFreeWinRTCS;
 
 /// <summary>
-/// Provides that ensures that the Windows App Runtime instance is initialized so that its components are available.
+/// Ensures that the Windows App Runtime instance is initialized so that its components are available.
 /// </summary>
 internal class AutoInitialize
 {
